@@ -42,7 +42,7 @@ internal static class AdyenRequests
             AllowedPaymentMethods: options.AllowedPaymentMethods.Count > 0 ? options.AllowedPaymentMethods : null,
             BlockedPaymentMethods: options.BlockedPaymentMethods.Count > 0 ? options.BlockedPaymentMethods : null,
             ShopperName: ShopperName(instruction.PayerName),
-            ShopperCountry: AdyenCountries.Normalize(instruction.BillingCountry),
+            CountryCode: AdyenCountries.Normalize(instruction.BillingCountry),
             LineItems: LineItems(instruction.Lines, instruction.AmountMinor));
 
     /// <summary>Builds the body that expires a payment link: its status set to <c>expired</c>.</summary>

@@ -35,12 +35,12 @@ internal sealed record AdyenPaymentLinkWire(
     /// <summary>Convert to the domain model. Empty currency / amount tolerated.</summary>
     /// <returns>The domain-level payment link.</returns>
     public AdyenPaymentLink ToDomain() => new(
-        PaymentLinkId: this.Id,
+        Id: this.Id,
         Status: this.Status,
         Url: this.Url,
         Reference: this.Reference,
-        Currency: this.Amount?.Currency,
-        TotalMinor: this.Amount?.ToMinor(),
+        CurrencyCode: this.Amount?.Currency,
+        AmountMinor: this.Amount?.ToMinor(),
         UpdatedAt: this.ReadUpdatedAt());
 
     /// <summary>
@@ -139,11 +139,11 @@ internal sealed record AdyenNotificationRequestItemWire(
         OriginalReference: this.OriginalReference,
         MerchantAccountCode: this.MerchantAccountCode,
         MerchantReference: this.MerchantReference,
-        Amount: this.Amount?.ValueText(),
-        Currency: this.Amount?.Currency,
+        AmountValue: this.Amount?.ValueText(),
+        AmountCurrency: this.Amount?.Currency,
         EventCode: this.EventCode,
         Success: AdyenJsonFlags.Read(this.Success),
-        HmacSignature: this.AdditionalData?.HmacSignature);
+        Signature: this.AdditionalData?.HmacSignature);
 }
 
 /// <summary>Holds the HMAC signature the verifier compares against.</summary>
@@ -165,7 +165,7 @@ internal sealed record AdyenRefundWire(
     /// <summary>Convert to the domain model.</summary>
     /// <returns>The domain-level refund.</returns>
     public AdyenRefund ToDomain() => new(
-        PspReference: this.PspReference,
-        PaymentPspReference: this.PaymentPspReference,
+        Id: this.PspReference,
+        PaymentId: this.PaymentPspReference,
         Status: this.Status);
 }

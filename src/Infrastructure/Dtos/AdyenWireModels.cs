@@ -67,11 +67,6 @@ internal sealed record AdyenCreateLinkWire(
     [property: JsonPropertyName("countryCode"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? CountryCode,
     [property: JsonPropertyName("lineItems"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<AdyenLineItemWire>? LineItems);
 
-/// <summary>Wire shape for the <c>shopperName</c> envelope on payment-links.</summary>
-internal sealed record AdyenShopperNameWire(
-    [property: JsonPropertyName("firstName")] string FirstName,
-    [property: JsonPropertyName("lastName")] string LastName);
-
 /// <summary>Wire shape for one Adyen line item (<c>lineItems[]</c> on payment-links).</summary>
 /// <remarks>
 /// Adyen takes the <i>tax-inclusive</i> unit amount. Field names match Adyen's Checkout API.
