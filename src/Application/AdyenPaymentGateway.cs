@@ -119,6 +119,29 @@ public sealed class AdyenPaymentGateway : PaymentGatewayBase, IPaymentPlugin, IP
         ArgumentOutOfRangeException.ThrowIfNegative(instruction.AlreadyRefundedMinor);
         return await RefundCoreAsync(instruction.GatewayOrderId, instruction.AmountMinor, instruction.RefundId, instruction.AlreadyRefundedMinor, instruction.TransactionId, ct);
     }
+
+    /// <summary>
+    /// Cancels a payment by expiring its payment link, unless the link already has an outcome.
+    /// </summary>
+    public async Task<PaymentCancelResult> CancelAsync(string gatewayOrderId, CancellationToken ct)
+    {
+        // A blank id is refused before any request is made.
+        ArgumentException.ThrowIfNullOrWhiteSpace(gatewayOrderId);
+        var client = CreateClient();
+        var link = await client.GetPaymentLinkAsync(gatewayOrderId, ct);
+        // The outcome is read from this answer, so an answer about a different link is refused first.
+        RequireLinkFor(link, gatewayOrderId);
+        // An expired, paid or pending link already has its outcome and is not expired again.
+        if (OutcomeOf(link) is { } outcome)
+        {
+            return outcome;
+        }
+        var expired = await client.ExpirePaymentLinkAsync(gatewayOrderId, ct);
+        RequireLinkFor(expired, gatewayOrderId);
+        // A link still active after the request was not expired.
+        return OutcomeOf(expired)
+            ?? throw new AdyenApiException(AdyenOperation.ExpirePaymentLink, AdyenFailureKind.ExpireNotConfirmed);
+    }
     public async Task<PluginStatusReport> GetStatusAsync(CancellationToken ct)
     {
         IAdyenApi client;

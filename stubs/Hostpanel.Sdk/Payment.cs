@@ -16,6 +16,8 @@ public interface IPaymentPlugin
     Task<string> RefundAsync(string gatewayOrderId, long amountMinor, CancellationToken ct);
 
     Task<string> RefundAsync(RefundInstruction instruction, CancellationToken ct);
+
+    Task<PaymentCancelResult> CancelAsync(string gatewayOrderId, CancellationToken ct);
 }
 
 /// <summary>The order the host wants paid.</summary>
