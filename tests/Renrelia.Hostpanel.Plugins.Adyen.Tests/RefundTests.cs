@@ -35,7 +35,7 @@ public sealed class RefundTests
         Assert.Equal(AdyenFailureKind.RefundExceedsPayment,
             await RefusedAsync(() => plugin.Gateway.RefundAsync(new RefundInstruction(linkId, 600, "r1", 500), None)));
         Assert.NotEmpty(await plugin.Gateway.RefundAsync(new RefundInstruction(linkId, 600, "r2", 400), None));
-        Assert.Empty(plugin.Adyen.Requests.Where(request => request.EndsWith("/refunds")).Skip(1));
+        Assert.Single(plugin.Adyen.Requests, request => request.EndsWith("/refunds"));
     }
 
     [Fact]
