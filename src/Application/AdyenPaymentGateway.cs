@@ -60,7 +60,7 @@ public sealed class AdyenPaymentGateway : PaymentGatewayBase, IPaymentPlugin, IP
     /// <summary>
     /// The currency the plugin charges in; EUR when none is configured.
     /// </summary>
-    public string CurrencyCode => ConfiguredCurrency().Numeric;
+    public string CurrencyCode => ConfiguredCurrency().Alpha;
     public async Task<PaymentSession> CreatePaymentAsync(PaymentInstruction instruction, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(instruction);

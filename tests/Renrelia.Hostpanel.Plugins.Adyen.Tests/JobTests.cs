@@ -96,8 +96,9 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void CurrencyCode_is_the_numeric_code_of_the_configured_currency()
+    public void CurrencyCode_is_the_alpha_code_of_the_configured_currency()
     {
-        Assert.Equal("826", new Harness(("currency", "GBP")).Gateway.CurrencyCode);
+        Assert.Equal("GBP", new Harness(("currency", "gbp")).Gateway.CurrencyCode);
+        Assert.Equal("EUR", new Harness().Gateway.CurrencyCode);
     }
 }
