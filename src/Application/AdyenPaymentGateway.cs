@@ -349,8 +349,8 @@ public sealed class AdyenPaymentGateway : PaymentGatewayBase, IPaymentPlugin, IP
     /// </summary>
     private AdyenLinkOptions ReadLinkOptions()
         => AdyenLinkOptions.FromSettings(
-            Setting("link_expiry_days"), Setting("allowed_payment_methods"),
-            Setting("blocked_payment_methods"), _clock.GetUtcNow());
+            Setting(AdyenConfigKeys.LinkExpiryDays), Setting(AdyenConfigKeys.AllowedPaymentMethods),
+            Setting(AdyenConfigKeys.BlockedPaymentMethods), _clock.GetUtcNow());
     /// <summary>
     /// The mode is read on every call, so switching between test and live needs no restart.
     /// </summary>
@@ -368,12 +368,12 @@ public sealed class AdyenPaymentGateway : PaymentGatewayBase, IPaymentPlugin, IP
         var apiKey = RequiredSetting(keys.ApiKey);
         var merchantAccount = RequiredSetting(keys.MerchantAccount);
         // Only the live environment takes a URL prefix.
-        var liveUrlPrefix = mode == AdyenMode.Live ? RequiredSetting("live_url_prefix") : null;
+        var liveUrlPrefix = mode == AdyenMode.Live ? RequiredSetting(AdyenConfigKeys.LiveUrlPrefix) : null;
         // The same key in both modes would make the environments impossible to tell apart.
         if (_otherModes.SharesTheKeyWithTheOtherMode(mode, apiKey))
         {
             throw new AdyenRefusalException(AdyenFailureKind.SameKeyForBothModes,
-                "Adyen: the 'test_api_key' and 'live_api_key' settings hold the same key, so the environments cannot be told apart.");
+                $"Adyen: the '{AdyenConfigKeys.TestApiKey}' and '{AdyenConfigKeys.LiveApiKey}' settings hold the same key, so the environments cannot be told apart.");
         }
         var options = new AdyenClientOptions(mode, apiKey, merchantAccount, liveUrlPrefix);
 
@@ -393,15 +393,15 @@ public sealed class AdyenPaymentGateway : PaymentGatewayBase, IPaymentPlugin, IP
             $"Adyen: '{key}' setting is required.");
 
     private AdyenMode ConfiguredMode()
-        => AdyenModes.Read(Setting("mode"))
+        => AdyenModes.Read(Setting(AdyenConfigKeys.Mode))
             ?? throw new AdyenRefusalException(AdyenFailureKind.SettingInvalid,
-                $"Adyen: the 'mode' setting must be '{AdyenModes.NameOf(AdyenMode.Test)}' or "
+                $"Adyen: the '{AdyenConfigKeys.Mode}' setting must be '{AdyenModes.NameOf(AdyenMode.Test)}' or "
                 + $"'{AdyenModes.NameOf(AdyenMode.Live)}'.");
 
     private AdyenCurrency ConfiguredCurrency()
     {
         // A blank currency setting falls back to EUR, because Setting turns blanks into null.
-        var alpha = Setting("currency") ?? DefaultCurrency;
+        var alpha = Setting(AdyenConfigKeys.Currency) ?? DefaultCurrency;
         return AdyenCurrencies.FromAlpha(alpha)
             ?? throw new AdyenRefusalException(AdyenFailureKind.UnsupportedCurrency,
                 $"Adyen: '{alpha}' is not a currency this plugin charges in.");

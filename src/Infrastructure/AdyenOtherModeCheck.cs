@@ -81,7 +81,7 @@ internal sealed class AdyenOtherModeCheck(
         }
 
         // Live needs a valid prefix because its base address is built from it.
-        if (mode != AdyenMode.Test && !AdyenUrlPrefixes.IsValid(setting("live_url_prefix")))
+        if (mode != AdyenMode.Test && !AdyenUrlPrefixes.IsValid(setting(AdyenConfigKeys.LiveUrlPrefix)))
         {
             return false;
         }

@@ -31,7 +31,7 @@ internal sealed class AdyenClientOptions
         {
             throw new AdyenRefusalException(
                 AdyenFailureKind.SettingInvalid,
-                "Adyen: the 'live_url_prefix' setting must be the live URL prefix of the merchant "
+                $"Adyen: the '{AdyenConfigKeys.LiveUrlPrefix}' setting must be the live URL prefix of the merchant "
                 + "account, made of letters, digits and hyphens.");
         }
 

@@ -22,8 +22,7 @@ internal static class AdyenConfigKeys
     public const string LiveMerchantAccount = "live_merchant_account";
     public const string LiveHmacKey = "live_hmac_key";
     /// <summary>
-    /// This key has no test counterpart and is not in AdyenModeKeys; AdyenClientOptions spells it
-    /// as a literal in its message, so renaming it means changing both.
+    /// This key has no test counterpart and is not in AdyenModeKeys.
     /// </summary>
     public const string LiveUrlPrefix = "live_url_prefix";
 
