@@ -46,7 +46,7 @@ internal static class AdyenRequests
             LineItems: LineItems(instruction.Lines, instruction.AmountMinor));
 
     /// <summary>Builds the body that expires a payment link: its status set to <c>expired</c>.</summary>
-    public static AdyenExpireLinkWire ExpirePaymentLink() => new("expired");
+    public static AdyenExpireLinkWire ExpirePaymentLink() => new(AdyenWire.ExpiredWord);
 
     /// <summary>
     /// The host's refund id is sent as Adyen's reference for the refund.
