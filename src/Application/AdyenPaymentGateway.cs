@@ -165,13 +165,13 @@ public sealed class AdyenPaymentGateway : PaymentGatewayBase, IPaymentPlugin, IP
         catch (AdyenApiException ex)
         {
             _logger.LogWarning("The Adyen connection check failed with HTTP status {Status}", (int?)ex.HttpStatus);
-            // A missing HTTP status becomes a null int and falls to the last arm, so an exception
-            // with no status is reported as unreachable rather than as a key problem.
-            return (ex.HttpStatus is { } status ? (int)status : (int?)null) switch
+            // A missing HTTP status falls to the last arm, so an exception with no status is
+            // reported as unreachable rather than as a key problem.
+            return ex.HttpStatus switch
             {
-                (int)HttpStatusCode.Unauthorized => new PluginStatusReport(PluginHealth.Unhealthy,
+                HttpStatusCode.Unauthorized => new PluginStatusReport(PluginHealth.Unhealthy,
                     "Adyen does not accept the API key for this mode."),
-                (int)HttpStatusCode.Forbidden => new PluginStatusReport(PluginHealth.Degraded,
+                HttpStatusCode.Forbidden => new PluginStatusReport(PluginHealth.Degraded,
                     "The API key is accepted but may not read its own credential, so its roles could not be checked."),
                 _ => new PluginStatusReport(PluginHealth.Unhealthy, "Adyen could not be reached or answered with an error.")
             };
