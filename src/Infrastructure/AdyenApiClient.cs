@@ -46,7 +46,7 @@ internal sealed class AdyenApiClient : IAdyenApi
     private readonly string _baseAddress;
     private readonly Uri _baseUri;
     private readonly ILogger _logger;
-    private readonly PluginHttp _plugin;
+    private readonly PluginHttp _pluginHttp;
 
     public AdyenApiClient(HttpClient http, AdyenClientOptions options, ILogger logger, TimeProvider clock)
     {
@@ -57,7 +57,7 @@ internal sealed class AdyenApiClient : IAdyenApi
         // an absolute URI fails here, at construction, not at the first call.
         _baseUri = new Uri(_baseAddress);
         _logger = logger;
-        _plugin = new PluginHttp(clock);
+        _pluginHttp = new PluginHttp(clock);
     }
 
     public async Task<AdyenPaymentLink> CreatePaymentLinkAsync(
@@ -183,7 +183,7 @@ internal sealed class AdyenApiClient : IAdyenApi
         {
             // Disposing the response releases the connection on every path, including the throws
             // below.
-            using var response = await _plugin.SendAsync(_http, request, RequestTimeout, ct);
+            using var response = await _pluginHttp.SendAsync(_http, request, RequestTimeout, ct);
             status = response.StatusCode;
 
             // The answer must come from the host the request was sent to.
@@ -191,7 +191,7 @@ internal sealed class AdyenApiClient : IAdyenApi
 
             // Reading the whole answer inside the same time boundary as the send also lets a hung body
             // time out rather than stall the caller.
-            var bytes = await _plugin.ReadBoundedAsync(response, MaxResponseBytes, RequestTimeout, ct);
+            var bytes = await _pluginHttp.ReadBoundedAsync(response, MaxResponseBytes, RequestTimeout, ct);
             var text = Encoding.UTF8.GetString(bytes);
 
             if (response.IsSuccessStatusCode)
